@@ -4,8 +4,11 @@ namespace AgentUpdater;
 
 public sealed class UpdaterForm : Form
 {
-    private const string ZipUrl     = "https://updates.example/agent/Agent.zip";
-    private const string VersionUrl = "https://updates.example/agent/version.txt";
+    // AGENT_UPDATE_URL, when set, replaces the base of both URLs so a run can use another server.
+    private static readonly string UpdateBaseUrl =
+        Environment.GetEnvironmentVariable("AGENT_UPDATE_URL")?.TrimEnd('/') ?? "https://updates.example/agent";
+    private static readonly string ZipUrl     = $"{UpdateBaseUrl}/Agent.zip";
+    private static readonly string VersionUrl = $"{UpdateBaseUrl}/version.txt";
 
     private readonly string[] _args;
 
@@ -229,8 +232,8 @@ public sealed class UpdaterForm : Form
         long total = response.Content.Headers.ContentLength ?? -1L;
         var tmpPath = Path.Combine(AppContext.BaseDirectory, "Agent_update.zip");
 
-        await using var src  = await response.Content.ReadAsStreamAsync();
-        await using var dest = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
+        using var src  = await response.Content.ReadAsStreamAsync();
+        using var dest = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
 
         var buffer   = new byte[81920];
         long received = 0;
