@@ -24,10 +24,9 @@ public sealed class UpdaterTests : IDisposable
     public UpdaterTests()
     {
         Directory.CreateDirectory(_dir);
-        foreach (var file in new[] { "AgentUpdater.exe" }.Concat(
-                     Directory.GetFiles(AppContext.BaseDirectory, "System.*.dll").Select(Path.GetFileName))
-                     .Concat(Directory.GetFiles(AppContext.BaseDirectory, "Microsoft.Bcl.*.dll").Select(Path.GetFileName)))
-            File.Copy(Path.Combine(AppContext.BaseDirectory, file!), Path.Combine(_dir, file!));
+        // The Updater with the libraries it loads; the test's own libraries come along unused.
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Append(typeof(UpdaterForm).Assembly.Location))
+            File.Copy(file, Path.Combine(_dir, Path.GetFileName(file)));
 
         var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -34,7 +34,8 @@ public sealed class LauncherTests : IDisposable
         Assert.True(agent.Success, log);
         Assert.True(log.IndexOf("game-launcher exited. Shutting down agent...") > agent.Index, log);
         Assert.Contains($"TALLARELAgent.exe (PID {agent.Groups[1].Value}) terminated.", log);
-        Assert.Throws<ArgumentException>(() => Process.GetProcessById(int.Parse(agent.Groups[1].Value)));
+        // The killed agent is reaped by init once the Launcher has exited, which may take a moment.
+        Assert.True(SpinWait.SpinUntil(() => !Directory.Exists($"/proc/{agent.Groups[1].Value}"), 2000), "the agent still runs");
     }
 
     [Fact]
