@@ -16,7 +16,12 @@ using SIPSorcery.Net;
 
 var prefix    = args.Length > 0 ? args[0] : "http://127.0.0.1:5080/";
 var framePath = Path.GetFullPath("last-frame.jpg");
-var tokens    = new ConcurrentDictionary<string, string>();
+// Issued tokens are kept in tokens.txt ("token email" lines), so an agent signed in before a
+// restart is still known after it, as by a real backend.
+var tokensPath = Path.GetFullPath("tokens.txt");
+var tokens    = new ConcurrentDictionary<string, string>(File.Exists(tokensPath)
+    ? File.ReadAllLines(tokensPath).Select(l => l.Split(' ', 2)).ToDictionary(p => p[0], p => p[1])
+    : new Dictionary<string, string>());
 var sendLock  = new SemaphoreSlim(1, 1);
 WebSocket? agent = null;
 RTCPeerConnection? app = null;
@@ -71,6 +76,7 @@ async Task HandleRequestAsync(HttpListenerContext context)
             }
             var token = Guid.NewGuid().ToString("N");
             tokens[token] = email;
+            lock (tokens) File.AppendAllText(tokensPath, $"{token} {email}\n");
             Console.WriteLine($"backend: {email} signed in");
             response.ContentType = "application/json";
             response.Close(JsonSerializer.SerializeToUtf8Bytes(new { token }), willBlock: false);

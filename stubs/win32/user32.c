@@ -1,8 +1,13 @@
 /* Stand-in for the Windows user32.dll and kernel32.dll functions that the programs call, built as
  * libuser32.dll.so for this machine. Calls that would show something print one line to stderr
- * saying what was done. */
+ * saying what was done. Windows are modelled plainly: each running process is one visible
+ * top-level window, its HWND is the pid and its title the process name. */
+#include <ctype.h>
+#include <dirent.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
 
 /* UTF-16 (as the callers pass it) to UTF-8, for printing. */
 static void to_utf8(const uint16_t *in, char *out, size_t size)
@@ -29,3 +34,77 @@ int MessageBoxW(intptr_t hwnd, const uint16_t *text, const uint16_t *caption, un
     fprintf(stderr, "MessageBoxW: [%s] %s (type 0x%x)\n", c, t, type);
     return 1;
 }
+
+/* The process name as /proc keeps it, or an empty string once the process is gone or has ended
+ * and waits to be reaped: its window is gone with it. */
+static void process_name(intptr_t hwnd, char *out, size_t size)
+{
+    char path[64], stat[512], *open, *close;
+    size_t n = 0;
+    snprintf(path, sizeof path, "/proc/%ld/stat", (long)hwnd);
+    FILE *f = fopen(path, "r");
+    out[0] = 0;
+    if (!f) return;
+    /* "pid (name) state ...": the name may itself hold parentheses, so the last ')' ends it. */
+    if (fgets(stat, sizeof stat, f) && (open = strchr(stat, '(')) && (close = strrchr(stat, ')')) && close[2] != 'Z') {
+        for (open++; open < close && n + 1 < size; open++) out[n++] = *open;
+        out[n] = 0;
+    }
+    fclose(f);
+}
+
+typedef int (*enum_windows_proc)(intptr_t hwnd, intptr_t lparam);
+
+int EnumWindows(enum_windows_proc callback, intptr_t lparam)
+{
+    DIR *proc = opendir("/proc");
+    struct dirent *entry;
+    if (!proc) return 0;
+    while ((entry = readdir(proc)))
+        if (isdigit((unsigned char)entry->d_name[0]) && !callback(atol(entry->d_name), lparam))
+            break;
+    closedir(proc);
+    return 1;
+}
+
+unsigned GetWindowThreadProcessId(intptr_t hwnd, unsigned *pid)
+{
+    if (pid) *pid = (unsigned)hwnd;
+    return (unsigned)hwnd;
+}
+
+int IsWindowVisible(intptr_t hwnd)
+{
+    char name[64];
+    process_name(hwnd, name, sizeof name);
+    return name[0] != 0;
+}
+
+int GetWindowTextW(intptr_t hwnd, uint16_t *text, int max)
+{
+    char name[64];
+    int n = 0;
+    process_name(hwnd, name, sizeof name);
+    for (; name[n] && n < max - 1; n++) text[n] = (unsigned char)name[n];
+    if (max > 0) text[n] = 0;
+    return n;
+}
+
+int IsIconic(intptr_t hwnd) { (void)hwnd; return 0; }
+
+int ShowWindow(intptr_t hwnd, int command)
+{
+    fprintf(stderr, "ShowWindow: window %ld, command %d\n", (long)hwnd, command);
+    return 1;
+}
+
+int SetForegroundWindow(intptr_t hwnd)
+{
+    char name[64];
+    process_name(hwnd, name, sizeof name);
+    fprintf(stderr, "SetForegroundWindow: raised window %ld (%s)\n", (long)hwnd, name);
+    return name[0] != 0;
+}
+
+/* kernel32: there is no console to attach to; the process writes to the terminal it has. */
+int AttachConsole(int pid) { (void)pid; return 0; }
