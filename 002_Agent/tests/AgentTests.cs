@@ -59,7 +59,7 @@ public sealed class AgentTests : IDisposable
     public void SignedInAgentConnectsWithIdleAndAgentInfo()
     {
         WaitForBackend("backend: agent of test@example.com connected, secret \"YOUR_AGENT_SECRET\"");
-        var idle = WaitForAgent("status", m => m.GetProperty("state").GetString() == "idle");
+        var idle = WaitForStatus("idle");
         var info = WaitForAgent("agent_info");
         Assert.True(info > idle);
     }
@@ -70,12 +70,12 @@ public sealed class AgentTests : IDisposable
         WaitForAgent("agent_info");
 
         SendToBackend("""{"type":"control","action":"start"}""");
-        WaitForAgent("status", m => m.GetProperty("state").GetString() == "game_running");
+        WaitForStatus("game_running");
         WaitForAgent("status_message", m => m.GetProperty("message").GetString() == "TALLAREL is running");
         Assert.Single(Process.GetProcessesByName(GameName), p => !p.HasExited);
 
         SendToBackend("""{"type":"control","action":"stop"}""");
-        WaitForAgent("status", m => m.GetProperty("state").GetString() == "idle", after: "game_running");
+        WaitForStatus("idle", after: "game_running");
         Assert.DoesNotContain(Process.GetProcessesByName(GameName), p => !p.HasExited);
     }
 
@@ -108,11 +108,11 @@ public sealed class AgentTests : IDisposable
         SendToBackend("offer");
         var answer = WaitForAgent("answer");
         Assert.True(WaitForAgent("ice") > answer);
-        WaitForAgent("status", m => m.GetProperty("state").GetString() == "streaming");
+        WaitForStatus("streaming");
         WaitForBackend("app: connected");
 
         SendToBackend("close");
-        WaitForAgent("status", m => m.GetProperty("state").GetString() == "idle", after: "streaming");
+        WaitForStatus("idle", after: "streaming");
     }
 
     [Fact]
@@ -127,11 +127,11 @@ public sealed class AgentTests : IDisposable
         Assert.DoesNotContain(AgentMessages(), m => m.Type == "answer");
 
         SendToBackend($$"""{"type":"select_instance","pid":{{selected.Id}}}""");
-        WaitForAgent("status", m => m.GetProperty("state").GetString() == "streaming");
+        WaitForStatus("streaming");
         WaitForBackend("app: connected");
 
         selected.Kill();
-        WaitForAgent("status", m => m.GetProperty("state").GetString() == "idle", after: "streaming");
+        WaitForStatus("idle", after: "streaming");
     }
 
     private Process StartGame() => Start(new ProcessStartInfo(_game), _ => { });
@@ -163,6 +163,10 @@ public sealed class AgentTests : IDisposable
                 .Select(l => JsonDocument.Parse(l.Substring(7)).RootElement)
                 .Select(m => (m.GetProperty("type").GetString()!, m)).ToList();
     }
+
+    /// <summary>Index of the first status message with the state, after the first "after" state.</summary>
+    private int WaitForStatus(string state, string? after = null) =>
+        WaitForAgent("status", m => m.GetProperty("state").GetString() == state, after);
 
     /// <summary>Index of the first agent message of the type that fits, after the first "after" state.</summary>
     private int WaitForAgent(string type, Func<JsonElement, bool>? fits = null, string? after = null)
