@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -23,6 +24,7 @@ public sealed class AgentTests : IDisposable
     private readonly StringBuilder _agentOutput = new();
     private readonly List<Process> _processes = new();
     private readonly Process _backend;
+    private readonly string _agentUrl;
 
     public AgentTests()
     {
@@ -45,19 +47,27 @@ public sealed class AgentTests : IDisposable
         var login = http.PostAsync(url + "login", new StringContent("""{"email":"test@example.com","password":"pw"}""")).Result;
         using var token = JsonDocument.Parse(login.Content.ReadAsStringAsync().Result);
         SecureStorage.SaveToken(token.RootElement.GetProperty("token").GetString()!);
+        _agentUrl = url.Replace("http", "ws") + "agent";
+    }
+
+    /// <summary>Starts the agent with the game stand-in and waits until it has connected.</summary>
+    private void StartAgent(bool forceSendInput = false)
+    {
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"),
-            JsonSerializer.Serialize(new { GameExecutable = _game }));
+            JsonSerializer.Serialize(new { GameExecutable = _game, ForceSendInput = forceSendInput }));
 
         var agent = new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "TALLARELAgent.exe"));
-        agent.EnvironmentVariables["AGENT_BACKEND_URL"] = url.Replace("http", "ws") + "agent";
+        agent.EnvironmentVariables["AGENT_BACKEND_URL"] = _agentUrl;
         agent.EnvironmentVariables["LD_LIBRARY_PATH"]   = Stubs;
         agent.EnvironmentVariables["LD_PRELOAD"]        = Path.Combine(Stubs, "libuser32.dll.so");
         Start(agent, line => { lock (_agentOutput) _agentOutput.AppendLine(line); });
+        WaitForAgent("agent_info");
     }
 
     [Fact]
     public void SignedInAgentConnectsWithIdleAndAgentInfo()
     {
+        StartAgent();
         WaitForBackend("backend: agent of test@example.com connected, secret \"YOUR_AGENT_SECRET\"");
         var idle = WaitForStatus("idle");
         var info = WaitForAgent("agent_info");
@@ -67,7 +77,7 @@ public sealed class AgentTests : IDisposable
     [Fact]
     public void ControlStartAndStopRunAndEndTheGame()
     {
-        WaitForAgent("agent_info");
+        StartAgent();
 
         SendToBackend("""{"type":"control","action":"start"}""");
         WaitForStatus("game_running");
@@ -82,7 +92,7 @@ public sealed class AgentTests : IDisposable
     [Fact]
     public void ListsInstancesAndClosesOnlyGameInstances()
     {
-        WaitForAgent("agent_info");
+        StartAgent();
         var first  = StartGame();
         var second = StartGame();
         var other  = Start(new ProcessStartInfo("sleep", "60"), _ => { });
@@ -102,7 +112,7 @@ public sealed class AgentTests : IDisposable
     [Fact]
     public void OfferIsAnsweredAndStreamsUntilTheAppCloses()
     {
-        WaitForAgent("agent_info");
+        StartAgent();
         StartGame();
 
         SendToBackend("offer");
@@ -118,7 +128,7 @@ public sealed class AgentTests : IDisposable
     [Fact]
     public void OfferWithTwoInstancesWaitsForSelectionAndEndsWithTheSelectedGame()
     {
-        WaitForAgent("agent_info");
+        StartAgent();
         StartGame();
         var selected = StartGame();
 
@@ -132,6 +142,36 @@ public sealed class AgentTests : IDisposable
 
         selected.Kill();
         WaitForStatus("idle", after: "streaming");
+    }
+
+    [Fact]
+    public void StreamsTheScreenAndScalesItDownWhenTheAppReportsLoss()
+    {
+        StartAgent();
+        StartGame();
+
+        SendToBackend("offer");
+        WaitForBackend("app: video frame");
+        // Three lossy reports take the level from HD (the captured size) down to VeryLow, 960x720.
+        for (var i = 0; i < 3; i++) SendToBackend("send @IceReport 20");
+        Wait(() => LastFrameSize() == new Size(960, 720), "a 960x720 frame");
+    }
+
+    [Theory]
+    [InlineData(false, "PostMessageW: window {0}, message 0x100, wParam 65", "PostMessageW: window {0}, message 0x201, wParam 1")]
+    [InlineData(true, "SendInput: key 65, flags 0x0", "SendInput: mouse")]
+    public void KeysAndClicksReachTheRaisedGameByTheConfiguredRoute(bool forceSendInput, string key, string click)
+    {
+        StartAgent(forceSendInput);
+        var game = StartGame();
+        SendToBackend("offer");
+        WaitForBackend("app: connected");
+
+        SendToBackend("""send {"type":"key","vk":65,"down":true}""");
+        SendToBackend("""send {"type":"mouse","x":0.5,"y":0.5,"button":"left","down":true}""");
+        var raised = WaitForAgentOutput($"SetForegroundWindow: raised window {game.Id}");
+        Assert.True(WaitForAgentOutput(string.Format(key, game.Id)) > raised);
+        WaitForAgentOutput(string.Format(click, game.Id));
     }
 
     private Process StartGame() => Start(new ProcessStartInfo(_game), _ => { });
@@ -189,6 +229,27 @@ public sealed class AgentTests : IDisposable
         Wait(() => (lists = AgentMessages().Where(m => m.Type == "instance_list").Select(m => m.Message).ToList()).Count >= n,
             $"instance_list #{n}");
         return lists[n - 1].GetProperty("instances").EnumerateArray().Select(i => i.GetProperty("pid").GetInt32()).OrderBy(p => p).ToArray();
+    }
+
+    /// <summary>The app's last frame, or null while there is none or it is being written.</summary>
+    private Size? LastFrameSize()
+    {
+        try
+        {
+            using var image = Image.FromStream(new MemoryStream(File.ReadAllBytes(Path.Combine(_dir, "last-frame.jpg"))));
+            return image.Size;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    private int WaitForAgentOutput(string text)
+    {
+        var index = -1;
+        Wait(() => { lock (_agentOutput) return (index = _agentOutput.ToString().IndexOf(text, StringComparison.Ordinal)) >= 0; }, text);
+        return index;
     }
 
     private void WaitForBackend(string line) =>

@@ -1,7 +1,7 @@
 /* Stand-in for the Windows user32.dll and kernel32.dll functions that the programs call, built as
- * libuser32.dll.so for this machine. Calls that would show something print one line to stderr
- * saying what was done. Windows are modelled plainly: each running process is one visible
- * top-level window, its HWND is the pid and its title the process name. */
+ * libuser32.dll.so for this machine. Calls that would show something, raise a window or inject
+ * input print one line to stderr saying what was done. Windows are modelled plainly: each running
+ * process is one visible top-level window, its HWND is the pid and its title the process name. */
 #include <ctype.h>
 #include <dirent.h>
 #include <stdint.h>
@@ -98,12 +98,49 @@ int ShowWindow(intptr_t hwnd, int command)
     return 1;
 }
 
+/* The window last raised is the one in front. */
+static intptr_t foreground;
+
 int SetForegroundWindow(intptr_t hwnd)
 {
     char name[64];
     process_name(hwnd, name, sizeof name);
     fprintf(stderr, "SetForegroundWindow: raised window %ld (%s)\n", (long)hwnd, name);
+    if (name[0]) foreground = hwnd;
     return name[0] != 0;
+}
+
+intptr_t GetForegroundWindow(void) { return foreground; }
+
+/* Each window covers the screen, so screen and client coordinates are the same. */
+int ScreenToClient(intptr_t hwnd, void *point) { (void)hwnd; (void)point; return 1; }
+
+/* Input reaches no real window: each event is printed as it was handed over. */
+typedef struct {
+    uint32_t type;
+    union {
+        struct { int32_t dx, dy; uint32_t data, flags, time; uintptr_t extra; } mi;
+        struct { uint16_t vk, scan; uint32_t flags, time; uintptr_t extra; } ki;
+    } u;
+} INPUT;
+
+unsigned SendInput(unsigned count, const INPUT *inputs, int size)
+{
+    for (unsigned i = 0; i < count; i++) {
+        const INPUT *in = (const INPUT *)((const char *)inputs + (size_t)i * size);
+        if (in->type == 1)
+            fprintf(stderr, "SendInput: key %u, flags 0x%x\n", in->u.ki.vk, in->u.ki.flags);
+        else
+            fprintf(stderr, "SendInput: mouse %d,%d, flags 0x%x\n", in->u.mi.dx, in->u.mi.dy, in->u.mi.flags);
+    }
+    return count;
+}
+
+int PostMessageW(intptr_t hwnd, unsigned message, uintptr_t wparam, intptr_t lparam)
+{
+    fprintf(stderr, "PostMessageW: window %ld, message 0x%x, wParam %lu, lParam 0x%lx\n",
+            (long)hwnd, message, (unsigned long)wparam, (unsigned long)lparam);
+    return IsWindowVisible(hwnd);
 }
 
 /* kernel32: there is no console to attach to; the process writes to the terminal it has. */
