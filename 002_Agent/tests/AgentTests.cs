@@ -50,11 +50,14 @@ public sealed class AgentTests : IDisposable
         _agentUrl = url.Replace("http", "ws") + "agent";
     }
 
-    /// <summary>Starts the agent with the game stand-in and waits until it has connected.</summary>
+    /// <summary>
+    /// Starts the agent with the game stand-in and waits until it has connected. The settings are
+    /// saved as the panel saves them, so each run shows that the agent's loading reads them back.
+    /// </summary>
     private void StartAgent(bool forceSendInput = false)
     {
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"),
-            JsonSerializer.Serialize(new { GameExecutable = _game, ForceSendInput = forceSendInput }));
+        new AgentConfiguration { GameExecutable = _game, ForceSendInput = forceSendInput }
+            .SaveAsync(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Wait();
 
         var agent = new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "TALLARELAgent.exe"));
         agent.EnvironmentVariables["AGENT_BACKEND_URL"] = _agentUrl;

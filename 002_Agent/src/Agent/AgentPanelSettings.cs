@@ -23,6 +23,13 @@ internal sealed class AgentPanelSettings
     public Dictionary<string, bool> EventNotifications { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>
+    /// A balloon tip for the event kind needs the master switch and the event's own switch, which
+    /// is on until it is set off.
+    /// </summary>
+    public bool ShouldNotify(string eventKind) =>
+        NotificationsEnabled && (!EventNotifications.TryGetValue(eventKind, out var enabled) || enabled);
+
     public static AgentPanelSettings Load()
     {
         try

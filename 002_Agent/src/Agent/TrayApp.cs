@@ -6,8 +6,8 @@ namespace Agent;
 
 /// <summary>
 /// The tray program: the notify icon, the agent service (started with the tray app and stopped on
-/// exit) and one panel with the connection state, the log lines and sign-in. The panel opens by
-/// itself while the agent waits for sign-in.
+/// exit) and one panel with the connection state, the log lines, sign-in, the game settings and
+/// the notification switches. The panel opens by itself while the agent waits for sign-in.
 /// </summary>
 public sealed class TrayApp : ApplicationContext
 {
@@ -15,6 +15,9 @@ public sealed class TrayApp : ApplicationContext
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     private readonly AgentService _service;
+    private readonly AgentConfiguration _configuration;
+    private readonly string _configPath;
+    private readonly AgentPanelSettings _panelSettings = AgentPanelSettings.Load();
     private readonly ILogger<TrayApp> _logger;
     private readonly NotifyIcon _trayIcon;
     private readonly Form _panel;
@@ -24,20 +27,31 @@ public sealed class TrayApp : ApplicationContext
     private readonly Button _signInButton;
     private readonly Button _signOutButton;
     private readonly Label _signInStatus;
+    private readonly TextBox _gameBox;
+    private readonly TextBox _workingDirectoryBox;
+    private readonly TextBox _launcherBox;
+    private readonly Label _settingsStatus;
     private readonly ListBox _logList;
+    private AgentConnectionState _shownState;
 
     public TrayApp(AgentService service, AgentConfiguration configuration, string configPath, ILoggerFactory loggerFactory)
     {
-        _service = service;
-        _logger  = loggerFactory.CreateLogger<TrayApp>();
+        _service       = service;
+        _configuration = configuration;
+        _configPath    = configPath;
+        _logger        = loggerFactory.CreateLogger<TrayApp>();
 
-        _stateLabel    = new Label { Dock = DockStyle.Top, Height = 32, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
-        _emailBox      = new TextBox { Width = 180 };
-        _passwordBox   = new TextBox { Width = 120, UseSystemPasswordChar = true };
-        _signInButton  = new Button { Text = "Sign in", AutoSize = true };
-        _signOutButton = new Button { Text = "Sign out", AutoSize = true };
-        _signInStatus  = new Label { AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
-        _logList       = new ListBox { Dock = DockStyle.Fill, HorizontalScrollbar = true, IntegralHeight = false };
+        _stateLabel          = new Label { Dock = DockStyle.Top, Height = 32, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
+        _emailBox            = new TextBox { Width = 180 };
+        _passwordBox         = new TextBox { Width = 120, UseSystemPasswordChar = true };
+        _signInButton        = new Button { Text = "Sign in", AutoSize = true };
+        _signOutButton       = new Button { Text = "Sign out", AutoSize = true };
+        _signInStatus        = new Label { AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
+        _gameBox             = new TextBox { Dock = DockStyle.Fill, Text = configuration.GameExecutable };
+        _workingDirectoryBox = new TextBox { Dock = DockStyle.Fill, Text = configuration.GameWorkingDirectory };
+        _launcherBox         = new TextBox { Dock = DockStyle.Fill, Text = configuration.LauncherExecutable };
+        _settingsStatus      = new Label { AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
+        _logList             = new ListBox { Dock = DockStyle.Fill, HorizontalScrollbar = true, IntegralHeight = false };
         _logList.Items.AddRange(StatusFormSink.Lines);
 
         var signInRow = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 64 };
@@ -47,6 +61,38 @@ public sealed class TrayApp : ApplicationContext
             new Label { Text = "Password", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, _passwordBox,
             _signInButton, _signOutButton, _signInStatus,
         });
+        var settingsTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2 };
+        settingsTable.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        settingsTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        var saveButton = new Button { Text = "Save", AutoSize = true };
+        settingsTable.Controls.AddRange(new Control[]
+        {
+            new Label { Text = "Game executable", AutoSize = true, Anchor = AnchorStyles.Left }, _gameBox,
+            new Label { Text = "Working directory", AutoSize = true, Anchor = AnchorStyles.Left }, _workingDirectoryBox,
+            new Label { Text = "Launcher", AutoSize = true, Anchor = AnchorStyles.Left }, _launcherBox,
+            saveButton, _settingsStatus,
+        });
+
+        var notificationsRow = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 32 };
+        var notificationsSwitch = new CheckBox { Text = "Notifications:", AutoSize = true, Checked = _panelSettings.NotificationsEnabled };
+        notificationsSwitch.CheckedChanged += (_, _) =>
+        {
+            _panelSettings.NotificationsEnabled = notificationsSwitch.Checked;
+            _panelSettings.Save();
+        };
+        notificationsRow.Controls.Add(notificationsSwitch);
+        foreach (AgentConnectionState state in Enum.GetValues(typeof(AgentConnectionState)))
+        {
+            var name = state.ToString();
+            var stateSwitch = new CheckBox { Text = name, AutoSize = true, Checked = !_panelSettings.EventNotifications.TryGetValue(name, out var on) || on };
+            stateSwitch.CheckedChanged += (_, _) =>
+            {
+                _panelSettings.EventNotifications[name] = stateSwitch.Checked;
+                _panelSettings.Save();
+            };
+            notificationsRow.Controls.Add(stateSwitch);
+        }
+
         var exitButton = new Button { Text = "Exit", AutoSize = true };
         var bottomRow  = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, FlowDirection = FlowDirection.RightToLeft };
         bottomRow.Controls.Add(exitButton);
@@ -54,11 +100,11 @@ public sealed class TrayApp : ApplicationContext
         _panel = new Form
         {
             Text          = "TALLAREL Agent",
-            ClientSize    = new Size(640, 420),
+            ClientSize    = new Size(640, 560),
             StartPosition = FormStartPosition.CenterScreen,
         };
         // Docking runs from the last control added to the first, so the log fills what is left.
-        _panel.Controls.AddRange(new Control[] { _logList, bottomRow, signInRow, _stateLabel });
+        _panel.Controls.AddRange(new Control[] { _logList, bottomRow, notificationsRow, settingsTable, signInRow, _stateLabel });
         _panel.AcceptButton = _signInButton;
         // Closing the panel only hides it; the agent goes on in the tray.
         _panel.FormClosing += (_, e) =>
@@ -69,6 +115,7 @@ public sealed class TrayApp : ApplicationContext
         };
         _signInButton.Click  += OnSignInClick;
         _signOutButton.Click += OnSignOutClick;
+        saveButton.Click     += OnSaveSettingsClick;
         exitButton.Click     += (_, _) => Exit();
 
         var menu = new ContextMenuStrip();
@@ -88,6 +135,7 @@ public sealed class TrayApp : ApplicationContext
         _ = _panel.Handle;
         StatusFormSink.LineAdded         += OnLogLine;
         _service.ConnectionStateChanged += OnConnectionStateChanged;
+        _shownState = _service.CurrentConnectionState;
         ShowState(_service.CurrentConnectionState, _service.ConnectionRetryIn);
         _ = Task.Run(_service.StartAsync);
     }
@@ -129,6 +177,13 @@ public sealed class TrayApp : ApplicationContext
         };
         _stateLabel.Text = text;
         _trayIcon.Text   = "TALLAREL Agent — " + text;
+        // The countdown repeats the same state each second; only a change of state is told.
+        if (state != _shownState && _panelSettings.ShouldNotify(state.ToString()))
+        {
+            _trayIcon.ShowBalloonTip(5000, "TALLAREL Agent", text, ToolTipIcon.Info);
+            _logger.LogDebug("Notification shown: {Text}", text);
+        }
+        _shownState = state;
 
         var waiting = state == AgentConnectionState.WaitingForLogin;
         _emailBox.Enabled = _passwordBox.Enabled = _signInButton.Enabled = waiting;
@@ -181,6 +236,28 @@ public sealed class TrayApp : ApplicationContext
         _logger.LogInformation("Signed out");
         // Dropping the connection sends the retry loop back, where it finds no token and waits.
         _service.ForceReconnect();
+    }
+
+    /// <summary>
+    /// The service holds the same configuration object, so the next game start uses the new paths;
+    /// the file makes them last over a restart.
+    /// </summary>
+    private async void OnSaveSettingsClick(object? sender, EventArgs e)
+    {
+        _configuration.GameExecutable       = _gameBox.Text.Trim();
+        _configuration.GameWorkingDirectory = _workingDirectoryBox.Text.Trim();
+        _configuration.LauncherExecutable   = _launcherBox.Text.Trim();
+        try
+        {
+            await _configuration.SaveAsync(_configPath);
+            _settingsStatus.Text = "Saved";
+            _logger.LogInformation("Settings saved to {Path}", _configPath);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning("Settings not saved to {Path}: {Message}", _configPath, ex.Message);
+            _settingsStatus.Text = "Not saved: " + ex.Message;
+        }
     }
 
     private void Exit()
