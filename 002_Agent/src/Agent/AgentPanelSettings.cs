@@ -23,12 +23,12 @@ internal sealed class AgentPanelSettings
     public Dictionary<string, bool> EventNotifications { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>
-    /// A balloon tip for the event kind needs the master switch and the event's own switch, which
-    /// is on until it is set off.
-    /// </summary>
-    public bool ShouldNotify(string eventKind) =>
-        NotificationsEnabled && (!EventNotifications.TryGetValue(eventKind, out var enabled) || enabled);
+    /// <summary>The event kind's own switch, which is on until it is set off.</summary>
+    public bool IsEventEnabled(string eventKind) =>
+        !EventNotifications.TryGetValue(eventKind, out var enabled) || enabled;
+
+    /// <summary>A balloon tip for the event kind needs the master switch and the event's own.</summary>
+    public bool ShouldNotify(string eventKind) => NotificationsEnabled && IsEventEnabled(eventKind);
 
     public static AgentPanelSettings Load()
     {

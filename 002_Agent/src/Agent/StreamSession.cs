@@ -26,10 +26,10 @@ public sealed class StreamSession : IAsyncDisposable
     private const int MinJpegQuality = 10, MaxJpegQuality = 90, JpegQualityStep = 10;
 
     private readonly AgentConfiguration _config;
-    private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger<StreamSession> _logger;
     private readonly Func<string, Task> _sendSignal;
     private readonly int _maxBitrateKbps;
+    private readonly WindowManager _windowManager;
     private readonly InputInjector _input;
     private readonly CancellationTokenSource _cts = new();
     private RTCPeerConnection? _peer;
@@ -49,11 +49,11 @@ public sealed class StreamSession : IAsyncDisposable
     public StreamSession(AgentConfiguration config, ILoggerFactory loggerFactory, Func<string, Task> sendSignal, int maxBitrateKbps)
     {
         _config         = config;
-        _loggerFactory  = loggerFactory;
         _logger         = loggerFactory.CreateLogger<StreamSession>();
         _sendSignal     = sendSignal;
         _maxBitrateKbps = maxBitrateKbps;
-        _input          = new InputInjector(config, new WindowManager(loggerFactory.CreateLogger<WindowManager>()));
+        _windowManager  = new WindowManager(loggerFactory.CreateLogger<WindowManager>());
+        _input          = new InputInjector(config, _windowManager);
     }
 
     public bool IsConnected => _peer?.connectionState == RTCPeerConnectionState.connected;
@@ -120,8 +120,7 @@ public sealed class StreamSession : IAsyncDisposable
     private WindowInfo? FindGameWindow(int selectedPid)
     {
         if (string.IsNullOrWhiteSpace(_config.GameExecutable)) return null;
-        var wm = new WindowManager(_loggerFactory.CreateLogger<WindowManager>());
-        var windows = wm.GetAllInstances(Path.GetFileNameWithoutExtension(_config.GameExecutable), _config.GameExecutable);
+        var windows = _windowManager.GetAllInstances(Path.GetFileNameWithoutExtension(_config.GameExecutable), _config.GameExecutable);
         return selectedPid != 0 ? windows.FirstOrDefault(w => w.Pid == selectedPid) : windows.FirstOrDefault();
     }
 
@@ -148,7 +147,7 @@ public sealed class StreamSession : IAsyncDisposable
         }
     }
 
-    private static Rectangle CaptureBounds(int monitorIndex) => Screen.AllScreens[monitorIndex].Bounds;
+    private Rectangle CaptureBounds => Screen.AllScreens[_config.CaptureMonitorIndex].Bounds;
 
     /// <summary>
     /// Captures the monitor and sends it as JPEG at the current level's frame rate and size. The
@@ -158,7 +157,7 @@ public sealed class StreamSession : IAsyncDisposable
     {
         try
         {
-            var bounds = CaptureBounds(_config.CaptureMonitorIndex);
+            var bounds = CaptureBounds;
             using var captured = new Bitmap(bounds.Width, bounds.Height);
             using var graphics = Graphics.FromImage(captured);
             var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
@@ -321,7 +320,7 @@ public sealed class StreamSession : IAsyncDisposable
                 _input.Key(_gameWindow, message.GetProperty("vk").GetInt32(), down);
                 break;
             case "mouse":
-                var bounds = CaptureBounds(_config.CaptureMonitorIndex);
+                var bounds = CaptureBounds;
                 var point = new Point(bounds.Left + (int)(message.GetProperty("x").GetDouble() * bounds.Width),
                                       bounds.Top + (int)(message.GetProperty("y").GetDouble() * bounds.Height));
                 _input.Mouse(_gameWindow, point, message.GetProperty("button").GetString(), down);

@@ -84,7 +84,7 @@ public sealed class TrayApp : ApplicationContext
         foreach (AgentConnectionState state in Enum.GetValues(typeof(AgentConnectionState)))
         {
             var name = state.ToString();
-            var stateSwitch = new CheckBox { Text = name, AutoSize = true, Checked = !_panelSettings.EventNotifications.TryGetValue(name, out var on) || on };
+            var stateSwitch = new CheckBox { Text = name, AutoSize = true, Checked = _panelSettings.IsEventEnabled(name) };
             stateSwitch.CheckedChanged += (_, _) =>
             {
                 _panelSettings.EventNotifications[name] = stateSwitch.Checked;
