@@ -223,6 +223,7 @@ public sealed class UpdaterForm : Form
 
         if (!response.IsSuccessStatusCode)
         {
+            response.Dispose();
             throw new Exception(
                 $"Update server returned HTTP {(int)response.StatusCode} ({response.ReasonPhrase}).\n" +
                 $"The update package may not be available yet — try again later.\n\n" +

@@ -23,7 +23,7 @@ internal class Program
     internal static extern bool AttachConsole(int dwProcessId);
 
     [STAThread]
-    private static async Task Main(string[] args)
+    private static void Main(string[] args)
     {
         // ── Single instance guard ──
         using var singleInstance = new Mutex(true, "Global\\TalreRo-SingleInstance", out bool createdNew);
@@ -137,7 +137,7 @@ internal class Program
         AgentConfiguration configuration;
         if (finalConfigPath != null)
         {
-            var json = await File.ReadAllTextAsync(finalConfigPath);
+            var json = File.ReadAllText(finalConfigPath);
             // A JSON literal null deserializes to null, and the fallback then gives default
             // settings; malformed JSON throws here instead and aborts startup.
             configuration = JsonSerializer.Deserialize<AgentConfiguration>(json,

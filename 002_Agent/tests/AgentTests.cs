@@ -128,6 +128,28 @@ public sealed class AgentTests : IDisposable
         WaitForStatus("idle", after: "streaming");
     }
 
+    /// <summary>
+    /// The offer's SDP may come as a plain string. An offer that replaces a session which never
+    /// connected gets its own 20 s: the replaced session's watchdog leaves the new one alone.
+    /// </summary>
+    [Fact]
+    public void PlainOfferIsAnsweredAndItsReplacementOutlivesTheFirstWatchdog()
+    {
+        const string plainOffer = """{"type":"offer","sdp":"v=0\r\nm=video 9 UDP/TLS/RTP/SAVPF 26\r\n"}""";
+        StartAgent();
+        StartGame();
+
+        SendToBackend(plainOffer);
+        WaitForAgent("answer");
+        WaitForStatus("streaming");
+        Thread.Sleep(12_000);
+        SendToBackend(plainOffer);
+        WaitForAgent("answer", after: "streaming");
+        Thread.Sleep(10_000);
+        Assert.Equal(new[] { "idle", "streaming", "streaming" },
+            AgentMessages().Where(m => m.Type == "status").Select(m => m.Message.GetProperty("state").GetString()));
+    }
+
     [Fact]
     public void OfferWithTwoInstancesWaitsForSelectionAndEndsWithTheSelectedGame()
     {

@@ -19,7 +19,9 @@ internal sealed class AgentPanelSettings
 
     /// <summary>
     /// Per-event notification toggles, keyed case-insensitively by event kind.
+    /// Loading fills this dictionary rather than replacing it, so the comparer stays.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, bool> EventNotifications { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 

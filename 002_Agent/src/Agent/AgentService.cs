@@ -300,7 +300,7 @@ public sealed class AgentService : IDisposable
                         var innerSdp = root.GetProperty("sdp");
                         // The offer SDP is accepted either nested as {"sdp":{"sdp":"..."}} or as a
                         // plain string under "sdp".
-                        var sdp = (innerSdp.TryGetProperty("sdp", out var s) ? s.GetString() : null) ??
+                        var sdp = (innerSdp.ValueKind == JsonValueKind.Object && innerSdp.TryGetProperty("sdp", out var s) ? s.GetString() : null) ??
                                   innerSdp.GetString() ?? "";
                         _logger.LogInformation("Offer SDP length: {Len}", sdp.Length);
                         // The offer is kept so a later select_instance can answer it. Buffered
@@ -630,7 +630,8 @@ public sealed class AgentService : IDisposable
             if (_pendingIceJson.Count > 0)
             {
                 _logger.LogInformation("Applying {Count} buffered ICE candidates", _pendingIceJson.Count);
-                foreach (var iceJson in _pendingIceJson)
+                // A copy, because a reconnect clears the buffer without taking _msgLock.
+                foreach (var iceJson in _pendingIceJson.ToArray())
                 {
                     try
                     {
@@ -654,10 +655,9 @@ public sealed class AgentService : IDisposable
                 try
                 {
                     await Task.Delay(TimeSpan.FromSeconds(20), _cts.Token);
-                    // This watchdog looks at whatever session is current 20 s later, which may be
-                    // a newer one created since. It checks only whether the session is connected,
-                    // not which session it is.
-                    if (_streamSession != null && !_streamSession.IsConnected)
+                    // Like the session callbacks, the watchdog acts only on its own session, so it
+                    // cannot end a newer one that is still connecting.
+                    if (ReferenceEquals(_streamSession, thisSession) && !thisSession.IsConnected)
                     {
                         _logger.LogWarning("WebRTC did not connect within 20 s — forcing idle");
                         var s = _streamSession;
@@ -673,8 +673,12 @@ public sealed class AgentService : IDisposable
         catch (Exception ex)
         {
             // Failures are logged and not rethrown. The caller then clears the LAN flag whether or
-            // not streaming started.
+            // not streaming started. The session stored by then, which may be one this offer left
+            // half built, is ended and the app is told to return to idle.
             _logger.LogError("HandleOfferAsync FAILED [{Type}]: {Message}\n{Stack}", ex.GetType().Name, ex.Message, ex.StackTrace);
+            if (_streamSession != null) { await _streamSession.DisposeAsync(); _streamSession = null; }
+            if (_signalingClient != null && _signalingClient.IsConnected)
+                await _signalingClient.SendStatusAsync("idle", CancellationToken.None);
         }
     }
 
@@ -778,6 +782,7 @@ public sealed class AgentService : IDisposable
         _cts.Dispose();
         _gameOpsCts.Cancel();
         _gameOpsCts.Dispose();
+        _streamSession?.DisposeAsync().AsTask().Wait();
         _signalingClient?.Dispose();
     }
 }
