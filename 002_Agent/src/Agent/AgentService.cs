@@ -217,10 +217,10 @@ public sealed class AgentService : IDisposable
         if (root.TryGetProperty("candidate", out var c) &&
             c.TryGetProperty("candidate", out var cv))
         {
-            var idx = (cv.GetString() ?? "").Split(' ');
+            var parts = (cv.GetString() ?? "").Split(' ');
             // Example: "candidate:842163049 1 udp ..." gives the first token
             // "candidate:842163049", which is logged as "connection request (842163049)".
-            if (idx.Length > 0 && int.TryParse(idx[0].Replace("candidate:", ""), out var n))
+            if (parts.Length > 0 && int.TryParse(parts[0].Replace("candidate:", ""), out var n))
                 return $"connection request ({n})";
         }
         return "connection request";
@@ -660,9 +660,8 @@ public sealed class AgentService : IDisposable
                     if (ReferenceEquals(_streamSession, thisSession) && !thisSession.IsConnected)
                     {
                         _logger.LogWarning("WebRTC did not connect within 20 s — forcing idle");
-                        var s = _streamSession;
                         _streamSession = null;
-                        await s.DisposeAsync();
+                        await thisSession.DisposeAsync();
                         if (_signalingClient != null && _signalingClient.IsConnected)
                             await _signalingClient.SendStatusAsync("idle", CancellationToken.None);
                     }
