@@ -22,7 +22,7 @@ public sealed class UpdaterForm : Form
 
     private static HttpClient CreateHttpClient()
     {
-        var client = new HttpClient
+        return new HttpClient
         {
             Timeout = TimeSpan.FromMinutes(5),
             DefaultRequestHeaders =
@@ -30,7 +30,6 @@ public sealed class UpdaterForm : Form
                 { "User-Agent", "TALLARELAgent-Updater/1.0" }
             }
         };
-        return client;
     }
 
     // Explicit skip set — matched case-insensitively against bare filenames.
